@@ -178,7 +178,7 @@ namespace MandelbrotMP
             // ratio. For example, 800x450 gives 4 by 2.25.
             double relwh = (double)pbMandelbrot.Width / pbMandelbrot.Height;
             _MBSetRect = new RectangleD(-2.3, -1.1, 4, 4 / relwh);
-            this.pbMandelbrot.MouseWheel += new System.Windows.Forms.MouseEventHandler(this.pbMandelbrot_MouseWheel);
+            this.MouseWheel += new System.Windows.Forms.MouseEventHandler(this.pbMandelbrot_MouseWheel);
         }
 
         /// <summary>
@@ -250,7 +250,7 @@ namespace MandelbrotMP
 
         private Task<double> PaintMBSetFrame(int frame)
         {
-            // Runs on a pool thread. Each render method waits in EndInvoke until the UI thread has
+            // Runs on a pool thread. Each render method waits in Invoke until the UI thread has
             // shown the frame before returning its time.
             return Task.Run(() =>
             {
@@ -427,11 +427,11 @@ namespace MandelbrotMP
             // Measured before the bitmap is built, so the returned time covers only the iteration.
             TimeSpan tm = DateTime.Now - ini;
             // Hands the image and title update to the UI thread and waits for them to finish.
-            EndInvoke(BeginInvoke(new Action(() =>
+            Invoke(new Action(() =>
             {
                 pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
-            })));
+            }));
 
 
             return tm.TotalMilliseconds;
@@ -509,11 +509,11 @@ namespace MandelbrotMP
             }
 
             TimeSpan tm = DateTime.Now - ini;
-            EndInvoke(BeginInvoke(new Action(() =>
+            Invoke(new Action(() =>
             {
                 pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
-            })));
+            }));
 
             return tm.TotalMilliseconds;
         }
@@ -592,11 +592,11 @@ namespace MandelbrotMP
             }
 
             TimeSpan tm = DateTime.Now - ini;
-            EndInvoke(BeginInvoke(new Action(() =>
+            Invoke(new Action(() =>
             {
                 pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
-            })));
+            }));
 
             return tm.TotalMilliseconds;
 
@@ -640,11 +640,11 @@ namespace MandelbrotMP
                 bmp.UnlockBits(bmpdata);
                 bmpdata = null;
                 TimeSpan tm = DateTime.Now - ini;
-                EndInvoke(BeginInvoke(new Action(() =>
+                Invoke(new Action(() =>
                 {
                     pbMandelbrot.Image = bmp;
                     Text = string.Format(err + " Total time: {0} ms", (int)tm.TotalMilliseconds);
-                })));
+                }));
 
                 return tm.TotalMilliseconds;
 
@@ -706,11 +706,11 @@ namespace MandelbrotMP
                 bmp.UnlockBits(bmpdata);
                 bmpdata = null;
                 TimeSpan tm = DateTime.Now - ini;
-                EndInvoke(BeginInvoke(new Action(() =>
+                Invoke(new Action(() =>
                 {
                     pbMandelbrot.Image = bmp;
                     Text = string.Format(err + " Total time: {0} ms", (int)tm.TotalMilliseconds);
-                })));
+                }));
 
                 return tm.TotalMilliseconds;
 
