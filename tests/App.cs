@@ -9,8 +9,8 @@ using MandelbrotMP;
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
 /// <summary>
-/// Runs the real Mandelbrot form on its own UI thread, as Program.Main does, and acts on it as a
-/// user would: every touch of a control happens on that thread.
+/// Shows the real Mandelbrot form on a UI thread, as Program.Main does, and acts on it as a user
+/// would: every touch of a control happens on that thread.
 /// </summary>
 sealed class App : IDisposable
 {
@@ -47,12 +47,11 @@ sealed class App : IDisposable
     public void Ui(Action a) => Host.Invoke(a);
 
     /// <summary>The open form whose type has this name, once it is shown.</summary>
-    public Form WaitFor(string typeName, int seconds = 120)
+    public Form WaitFor(string typeName)
     {
-        for (DateTime end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+        for (DateTime end = DateTime.Now.AddSeconds(120); DateTime.Now < end; Thread.Sleep(100))
         {
-            Form f = (Form)Host.Invoke(new Func<Form>(() =>
-                Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == typeName && o.Visible)));
+            Form f = Ui(() => Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.GetType().Name == typeName && o.Visible));
             if (f != null) return f;
         }
         throw new TimeoutException(typeName + " did not appear");
