@@ -35,7 +35,7 @@ sealed class App : IDisposable
     public Mandelbrot Form;
     public PictureBox Picture => (PictureBox)Form.Controls[0];
 
-    public App(int width = 240, int height = 160)
+    public App(int width, int height)
     {
         Host.BeginInvoke(new Action(() => { Form = new Mandelbrot(); Form.Show(); }));
         WaitFor("DlgSelAlgorithm");

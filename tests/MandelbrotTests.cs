@@ -39,7 +39,7 @@ public class MandelbrotTests
     [Fact]
     public void StartOpensTheDialogUntilAMethodIsChosen_AndAWrongNumberShowsAMessage()
     {
-        using (var app = new App())
+        using (var app = new App(W, H))
         {
             Assert.Equal("Mandelbrot Multi Process", app.Ui(() => app.Form.Text));
             Form dlg = app.WaitFor("DlgSelAlgorithm");
