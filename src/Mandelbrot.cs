@@ -153,6 +153,11 @@ namespace MandelbrotMP
         int _method = -1;
         bool _log = false;
         bool _saveTime = false;
+        /// <summary>
+        /// Set while TravelMBSet draws its frames on a pool thread. The wheel and a double-click are
+        /// ignored then, so the view and the GPU context stay those of the run.
+        /// </summary>
+        bool _travelling = false;
         ContextData _context;
 
         private System.ComponentModel.IContainer components = null;
@@ -288,6 +293,10 @@ namespace MandelbrotMP
 
             int zoom = 100;
             List<double> ms = new List<double>();
+            // Until the last frame is drawn the picture keeps its size; a resize in between is laid
+            // out, and so redrawn, after it.
+            _travelling = true;
+            SuspendLayout();
             while (zoom > 0)
             {
                 // Frames are awaited one by one, so _MBSetRect changes only between frames. Frame
@@ -300,6 +309,8 @@ namespace MandelbrotMP
                 _MBSetRect = new RectangleD(xc - nw / 2, yc - nh / 2, nw, nh);
                 zoom--;
             }
+            ResumeLayout();
+            _travelling = false;
 
             if (_saveTime && sfDlg.ShowDialog() == DialogResult.OK)
             {
@@ -426,10 +437,11 @@ namespace MandelbrotMP
             } // while for render points
             // Measured before the bitmap is built, so the returned time covers only the iteration.
             TimeSpan tm = DateTime.Now - ini;
-            // Hands the image and title update to the UI thread and waits for them to finish.
+            // Hands the image and title update to the UI thread and waits for them to finish. The
+            // bitmap shown until now is disposed once the new one is in place.
             Invoke(new Action(() =>
             {
-                pbMandelbrot.Image = CreateBitmap(rp, frame);
+                using (pbMandelbrot.Image) pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
             }));
 
@@ -511,7 +523,7 @@ namespace MandelbrotMP
             TimeSpan tm = DateTime.Now - ini;
             Invoke(new Action(() =>
             {
-                pbMandelbrot.Image = CreateBitmap(rp, frame);
+                using (pbMandelbrot.Image) pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
             }));
 
@@ -594,7 +606,7 @@ namespace MandelbrotMP
             TimeSpan tm = DateTime.Now - ini;
             Invoke(new Action(() =>
             {
-                pbMandelbrot.Image = CreateBitmap(rp, frame);
+                using (pbMandelbrot.Image) pbMandelbrot.Image = CreateBitmap(rp, frame);
                 Text = string.Format("Total time: {0} ms", (int)tm.TotalMilliseconds);
             }));
 
@@ -642,7 +654,7 @@ namespace MandelbrotMP
                 TimeSpan tm = DateTime.Now - ini;
                 Invoke(new Action(() =>
                 {
-                    pbMandelbrot.Image = bmp;
+                    using (pbMandelbrot.Image) pbMandelbrot.Image = bmp;
                     Text = string.Format(err + " Total time: {0} ms", (int)tm.TotalMilliseconds);
                 }));
 
@@ -708,7 +720,7 @@ namespace MandelbrotMP
                 TimeSpan tm = DateTime.Now - ini;
                 Invoke(new Action(() =>
                 {
-                    pbMandelbrot.Image = bmp;
+                    using (pbMandelbrot.Image) pbMandelbrot.Image = bmp;
                     Text = string.Format(err + " Total time: {0} ms", (int)tm.TotalMilliseconds);
                 }));
 
@@ -735,6 +747,7 @@ namespace MandelbrotMP
         /// </summary>
         public void pbMandelbrot_MouseWheel(object sender, MouseEventArgs e)
         {
+            if (_travelling) return;
             // Size of visualization
             int w = pbMandelbrot.Width;
             int h = pbMandelbrot.Height;
@@ -747,8 +760,9 @@ namespace MandelbrotMP
             double Y = _MBSetRect.Y + ((h - e.Y) * RDY);
 
             // Integer math: one notch (delta 120 with the usual MouseWheelScrollDelta) gives 2,
-            // and two notches in one event give 4.
-            int wheelg = 2 * Math.Abs(e.Delta) / SystemInformation.MouseWheelScrollDelta;
+            // and two notches in one event give 4. Less than a notch, as a touchpad sends, counts
+            // as one.
+            int wheelg = Math.Max(2, 2 * Math.Abs(e.Delta) / SystemInformation.MouseWheelScrollDelta);
 
             if (e.Delta > 0)
             {
@@ -786,6 +800,7 @@ namespace MandelbrotMP
         /// </summary>
         private async void pbMandelbrot_DoubleClick(object sender, EventArgs e)
         {
+            if (_travelling) return;
             DlgSelAlgorithm dlg = new DlgSelAlgorithm();
             bool sel = false;
             while (!sel)

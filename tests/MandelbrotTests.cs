@@ -134,15 +134,23 @@ public class MandelbrotTests
             Assert.NotSame(shown, app.Ui(() => app.Picture.Image));
             p = new[] { p[0] + (60 - W / 2) * 2.0 / W, p[1] - (40 - H / 2) * 2.0 / W };
             AssertView(app, p[0], p[1], 4, 4.0 * H / W, 12);
+
+            // Less than a notch, as a touchpad sends, zooms as one.
+            app.Raise(app.Form, "MouseWheel", new MouseEventArgs(MouseButtons.None, 0, W / 2, H / 2, 30));
+            AssertView(app, p[0], p[1], 2, 2.0 * H / W, 12);
         }
     }
 
-    /// <summary>Travels to (Xc, Yc) with the method, saving the frame times to a file that is returned.</summary>
-    static string[] Travel(App app, string method)
+    /// <summary>
+    /// Travels to (Xc, Yc) with the method, doing what is given while it runs, and returns the
+    /// frame times it saved.
+    /// </summary>
+    static string[] Travel(App app, string method, Action during = null)
     {
         string file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".csv");
         app.Redraw((method, true), ("chkTravelling", true), ("chkSaveTime", true),
             ("txtXc", (-0.743643887037151).ToString()), ("txtYc", 0.13182590420533.ToString()));
+        during?.Invoke();
         app.SaveAs(file);
         string[] times = File.ReadAllLines(file);
         File.Delete(file);
@@ -155,7 +163,8 @@ public class MandelbrotTests
         using (var app = new App(W, H))
         {
             app.Answer(("rbSingle", true));
-            string[] times = Travel(app, "rbSingle");
+            // A wheel during the run is ignored.
+            string[] times = Travel(app, "rbSingle", () => app.Raise(app.Form, "MouseWheel", new MouseEventArgs(MouseButtons.None, 0, 10, 10, 120)));
             Assert.Equal(100, times.Length);
             Assert.All(times, t => Assert.Matches(@"^\d+\.\d\d$", t));
             // 100 steps to 80%, each about the centre.
@@ -189,6 +198,11 @@ public class MandelbrotTests
             int[] cpu = app.Pixels();
             Assert.Equal(100, Travel(app, "rbOpenCL").Length);
             AssertSamePicture(cpu, app.Pixels());
+
+            // The frames keep the size the run was prepared for; a resize is drawn after the last.
+            Travel(app, "rbOpenCL", () => app.Ui(() => app.Form.ClientSize = new Size(W + 40, H + 40)));
+            Assert.Matches(@"^\s*Total time", app.Ui(() => app.Form.Text));
+            Assert.Equal(new Size(W + 40, H + 40), app.Ui(() => app.Picture.Image.Size));
         }
     }
 
