@@ -676,7 +676,7 @@ namespace MandelbrotMP
         /// Builds a fresh context for the current picture box size and colour table. The handles
         /// stay in _context until MSGPURelease.
         /// </summary>
-        private String MOCGPUPrepare(int[] colors)
+        private String MOCLGPUPrepare(int[] colors)
         {
             string srccode = "";
             StreamReader reader = null;
@@ -696,7 +696,7 @@ namespace MandelbrotMP
         }
 
         /// <summary>
-        /// Needs a successful MOCGPUPrepare first and no MSGPURelease since. Only the view and
+        /// Needs a successful MOCLGPUPrepare first and no MSGPURelease since. Only the view and
         /// iteration values change per frame.
         /// </summary>
         private double MOCLGPUFrame(int it, int r, int[] colors, int frame)
@@ -844,7 +844,7 @@ namespace MandelbrotMP
                     // it. A non-empty message from preparation stops the run before any frame.
                     if (_method == 4)
                     {
-                        String err = MOCGPUPrepare(_colors);
+                        String err = MOCLGPUPrepare(_colors);
                         if (!String.IsNullOrEmpty(err))
                             throw new Exception(err);
                     }
