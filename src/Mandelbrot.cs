@@ -183,7 +183,7 @@ namespace MandelbrotMP
             // ratio. For example, 800x450 gives 4 by 2.25.
             double relwh = (double)pbMandelbrot.Width / pbMandelbrot.Height;
             _MBSetRect = new RectangleD(-2.3, -1.1, 4, 4 / relwh);
-            this.MouseWheel += new System.Windows.Forms.MouseEventHandler(this.pbMandelbrot_MouseWheel);
+            this.MouseWheel += new System.Windows.Forms.MouseEventHandler(this.Mandelbrot_MouseWheel);
         }
 
         /// <summary>
@@ -745,7 +745,7 @@ namespace MandelbrotMP
         /// Maps the cursor to the complex plane, flipping Y because pixel rows grow downward while
         /// the imaginary axis grows upward.
         /// </summary>
-        public void pbMandelbrot_MouseWheel(object sender, MouseEventArgs e)
+        public void Mandelbrot_MouseWheel(object sender, MouseEventArgs e)
         {
             if (_travelling) return;
             // Size of visualization
