@@ -754,10 +754,10 @@ namespace MandelbrotMP
             _sizeMBP = new Size(w, h);
 
             double DX = _MBSetRect.Width / w;
-            double RDY = _MBSetRect.Height / h;
+            double DY = _MBSetRect.Height / h;
 
             double X = _MBSetRect.X + e.X * DX;
-            double Y = _MBSetRect.Y + ((h - e.Y) * RDY);
+            double Y = _MBSetRect.Y + ((h - e.Y) * DY);
 
             // Integer math: one notch (delta 120 with the usual MouseWheelScrollDelta) gives 2,
             // and two notches in one event give 4. Less than a notch, as a touchpad sends, counts
